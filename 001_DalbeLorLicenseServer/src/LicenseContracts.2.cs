@@ -1,0 +1,209 @@
+using System.Collections.Immutable;
+using System.Buffers;
+using System.Buffers.Binary;
+using CredentialEncoding = System.Buffers.Base64Url;
+using System.Net.Http.Json;
+using System.Net.Mail;
+using System.Numerics;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
+using System.Security.Principal;
+using System.Text;
+using System.Text.Json;
+using System.Text.Json.Serialization;
+using Microsoft.Win32;
+
+namespace DalbeLor.LicenseServer;
+
+public sealed class RobotLibraryLocalStore
+{
+    public string Root { get; }
+    private string StatePath => Path.Combine(Root, "library-state.json");
+    public RobotLibraryLocalState State { get; private set; } = new(new(),new());
+    public RobotLibraryLocalStore(string root)
+    {
+        Root=Path.GetFullPath(root);
+        if(File.Exists(StatePath))State=JsonSerializer.Deserialize<RobotLibraryLocalState>(File.ReadAllBytes(StatePath),Protocol.Json) ?? State;
+    }
+    public string Destination(RobotLibraryEntry entry)
+    {
+        RobotLibraryCatalog.ValidatePath(entry.RelativePath);
+        // The hash prefix in the folder name gives different content with the same revision its
+        // own directory.
+        return Path.Combine(Root,"Models",entry.Manufacturer,entry.Id.ToString("N"),entry.Revision+"-"+entry.Sha256[..12],Path.GetFileName(entry.RelativePath));
+    }
+    public string Status(RobotLibraryEntry entry)
+    {
+        if(!State.Installed.TryGetValue(entry.Id,out var installed)||!File.Exists(installed.Path))
+            return State.Seen.TryGetValue(entry.Id,out var seen)?seen>=entry.Revision?"Nicht heruntergeladen":"Aktualisiert":"Neu";
+        using var file=File.OpenRead(installed.Path);
+        // The file is compared against the hash recorded at install time, not the catalog, so
+        // local edits are detected separately from available updates.
+        if(!Convert.ToHexString(SHA256.HashData(file)).Equals(installed.Sha256,StringComparison.OrdinalIgnoreCase))return "Lokal verändert";
+        return installed.Sha256.Equals(entry.Sha256,StringComparison.OrdinalIgnoreCase)?"Aktuell":"Update verfügbar";
+    }
+    public void Register(RobotLibraryEntry entry,string path) => Save(state =>
+    {
+        // Keeps the entry with the higher revision. An equal revision overwrites, which refreshes
+        // the hash and path.
+        if(!state.Installed.TryGetValue(entry.Id,out var installed)||installed.Revision<=entry.Revision)
+            state.Installed[entry.Id]=new(entry.Id,entry.Revision,entry.Sha256,Path.GetFullPath(path));
+    });
+    public void MarkSeen(IEnumerable<RobotLibraryEntry> entries) => Save(state =>
+    {
+        foreach(var entry in entries)state.Seen[entry.Id]=Math.Max(state.Seen.GetValueOrDefault(entry.Id),entry.Revision);
+    });
+    private void Save(Action<RobotLibraryLocalState> update)
+    {
+        Directory.CreateDirectory(Root);
+        FileStream? guard=null;
+        // Retries about 20 times, 25 ms apart. After that the IOException propagates to the
+        // caller.
+        for(int attempt=0;guard==null;attempt++)
+        {
+            try{guard=new FileStream(StatePath+".lock",FileMode.OpenOrCreate,FileAccess.ReadWrite,FileShare.None);}
+            catch(IOException) when(attempt<20){Thread.Sleep(25);}
+        }
+        using var _=guard;
+        // State is reloaded while holding the lock, so updates from another process made since
+        // construction are not overwritten.
+        State=File.Exists(StatePath)
+            ?JsonSerializer.Deserialize<RobotLibraryLocalState>(File.ReadAllBytes(StatePath),Protocol.Json) ?? new(new(),new())
+            :new(new(),new());
+        update(State);
+        string temporary=StatePath+"."+Guid.NewGuid().ToString("N")+".tmp";
+        try
+        {
+            // Writing to a unique temporary file and then moving it over the state file means
+            // readers never see a half-written file.
+            File.WriteAllBytes(temporary,JsonSerializer.SerializeToUtf8Bytes(State,Protocol.Json));
+            File.Move(temporary,StatePath,true);
+        }
+        finally{if(File.Exists(temporary))File.Delete(temporary);}
+    }
+}
+
+public sealed record DeviceProtectionRequest(bool AllowSoftware,string Reason);
+
+public sealed record TpmChallengeRequest(string HardwareId,string DevicePublicKey,string ClientNonce,
+    string IdentityBinding,string EndorsementCertificate)
+{
+    public TpmEnrollmentCertificate? Enrollment { get; init; }
+}
+
+public sealed record TpmChallengeResponse(string Nonce,int ValidForSeconds,string Credential,string KeyId)
+{
+    public string Mode { get; init; } = "activation";
+}
+
+public static class TpmBinding
+{
+    public const string ProofDomain="AlriVan.TpmActivation.v1\0";
+    public static string Proof(byte[] secret,ValidationRequest request)=>Convert.ToBase64String(HMACSHA256.HashData(
+        secret,Encoding.UTF8.GetBytes(ProofDomain).Concat(Protocol.DeviceProofData(request)).ToArray()));
+    public static byte[] Decode(string value,int maximum)
+    {
+        // The Base64 length is bounded before decoding, so oversized input is rejected without
+        // allocating. For example, 300 bytes allows up to 404 characters.
+        if(value==null||value.Length>maximum*4/3+4)throw new CryptographicException("TPM-Nachweis zu groß.");
+        var data=Convert.FromBase64String(value);
+        if(data.Length==0||data.Length>maximum)throw new CryptographicException("Ungültige TPM-Datenlänge.");
+        return data;
+    }
+}
+
+public static class TpmCredential
+{
+    public static byte[] Create(RSA endorsementKey,byte[] name,byte[] secret)
+    {
+        // The name must be a 2-byte algorithm identifier (0x000B is SHA-256 in TPM 2.0) followed
+        // by a 32-byte digest. Only 2048-bit keys and 32-byte secrets are accepted.
+        if(endorsementKey.KeySize!=2048||name.Length!=34||name[0]!=0||name[1]!=11||secret.Length!=32)
+            throw new CryptographicException("Nicht unterstützte TPM-Credential-Parameter.");
+        var seed=RandomNumberGenerator.GetBytes(16);
+        // Both keys are derived from one 16-byte seed. Only the endorsement key holder can recover
+        // the seed, so only that chip can unwrap the secret. The storage key is bound to the
+        // object name.
+        var storage=Derive(seed,"STORAGE",name,128);
+        var hmac=Derive(seed,"INTEGRITY",[],256);
+        try
+        {
+            using var aes=Aes.Create();aes.Key=storage;
+            var plain=Pack(secret);
+            var encrypted=new byte[plain.Length];
+            var block=new byte[16];
+            for(int offset=0;offset<plain.Length;offset+=16)
+            {
+                // Each mask is AES of the previous ciphertext block, starting from an all-zero
+                // block, so this is CFB mode. A short final block is never fed back because no
+                // block follows it.
+                var mask=aes.EncryptEcb(block,PaddingMode.None);
+                var length=Math.Min(16,plain.Length-offset);
+                for(int i=0;i<length;i++)encrypted[offset+i]=(byte)(plain[offset+i]^mask[i]);
+                if(length==16)encrypted.AsSpan(offset,16).CopyTo(block);
+            }
+            CryptographicOperations.ZeroMemory(plain);
+            var outer=HMACSHA256.HashData(hmac,encrypted.Concat(name).ToArray());
+            var protectedSeed=Oaep(endorsementKey.ExportParameters(false),seed);
+            // Layout is the integrity HMAC and ciphertext packed together, then the RSA-wrapped
+            // seed, each with a 2-byte length prefix.
+            var pair=Pack(Pack(outer).Concat(encrypted).ToArray());
+            var key=Pack(protectedSeed);
+            return pair.Concat(key).ToArray();
+        }
+        finally
+        {
+            CryptographicOperations.ZeroMemory(seed);
+            CryptographicOperations.ZeroMemory(storage);
+            CryptographicOperations.ZeroMemory(hmac);
+        }
+    }
+    private static byte[] Derive(byte[] key,string label,byte[] context,int bits)
+    {
+        var count=new byte[4];BinaryPrimitives.WriteInt32BigEndian(count,1);
+        var size=new byte[4];BinaryPrimitives.WriteInt32BigEndian(size,bits);
+        var message=new List<byte>();
+        message.AddRange(count);message.AddRange(Encoding.ASCII.GetBytes(label));message.Add(0);
+        message.AddRange(context);message.AddRange(size);
+        // One HMAC round yields 256 bits, so this supports at most 256 bits. The 128-bit storage
+        // key keeps the first 16 bytes.
+        return HMACSHA256.HashData((ReadOnlySpan<byte>)key,message.ToArray())[..(bits/8)];
+    }
+    private static byte[] Oaep(RSAParameters key,byte[] message)
+    {
+        // With a 2048-bit key, the masked data block is 256-32-1=223 bytes. It holds the label
+        // hash, then zeros, a 0x01 marker, and the 16-byte seed at the end.
+        int size=key.Modulus!.Length,hashLength=32,pad=size-hashLength-1;
+        // The label "IDENTITY" with its trailing NUL is what a TPM expects when unwrapping an
+        // activation seed. Changing it makes activation fail.
+        var data=new byte[pad];SHA256.HashData("IDENTITY\0"u8).CopyTo(data,0);
+        data[data.Length-message.Length-1]=1;message.CopyTo(data,data.Length-message.Length);
+        var seed=RandomNumberGenerator.GetBytes(hashLength);
+        try
+        {
+            XorMask(data,seed);XorMask(seed,data);
+            // A leading zero byte keeps the padded value below the modulus.
+            var value=new BigInteger(new[]{(byte)0}.Concat(seed).Concat(data).ToArray(),true,true);
+            var protectedKey=BigInteger.ModPow(value,new BigInteger(key.Exponent!,true,true),
+                new BigInteger(key.Modulus!,true,true)).ToByteArray(true,true);
+            var padded=new byte[size];protectedKey.CopyTo(padded,size-protectedKey.Length);return padded;
+        }
+        finally{CryptographicOperations.ZeroMemory(seed);CryptographicOperations.ZeroMemory(data);}
+    }
+    private static void XorMask(byte[] target,byte[] seed)
+    {
+        var counter=new byte[4];
+        for(int offset=0;offset<target.Length;offset+=32)
+        {
+            BinaryPrimitives.WriteInt32BigEndian(counter,offset/32);
+            var mask=SHA256.HashData(seed.Concat(counter).ToArray());
+            for(int i=0;i<Math.Min(32,target.Length-offset);i++)target[offset+i]^=mask[i];
+        }
+    }
+    private static byte[] Pack(byte[] bytes)
+    {
+        // Inputs over 65535 bytes throw instead of silently wrapping the length.
+        var packed=new byte[bytes.Length+2];BinaryPrimitives.WriteUInt16BigEndian(packed,checked((ushort)bytes.Length));
+        bytes.CopyTo(packed,2);return packed;
+    }
+}
