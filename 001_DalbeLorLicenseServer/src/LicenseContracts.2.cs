@@ -1,7 +1,7 @@
 using System.Collections.Immutable;
 using System.Buffers;
 using System.Buffers.Binary;
-using CredentialEncoding = System.Buffers.Base64Url;
+using CredentialEncoding = System.Buffers.Text.Base64Url;
 using System.Net.Http.Json;
 using System.Net.Mail;
 using System.Numerics;

@@ -162,14 +162,14 @@ public static class Protocol
                     || quota.Reported is not { Valid: true } || !quota.Limits.AtMost(TrialQuotaCounters.Maximum)
                     || quota.ReservationId != Guid.Empty && !quota.Reported.AtMost(quota.Limits)))
                 throw new CryptographicException("Ungültige Testkontingente im Lizenznachweis.");
-            // The offline deadline must lie within [IssuedUtc, validUntil]. None requires deadline
+            // The offline deadline must lie within [IssuedUtc, validUntil]. RequireOnline requires deadline
             // == IssuedUtc, Grace24Hours allows at most 24 hours past IssuedUtc, and UntilExpiry
             // requires deadline == validUntil. For example, if a license is issued at 10:00 under
             // Grace24Hours, a deadline of 10:00 the next day passes and 10:01 fails.
             if (claims.LicenseId is null || claims.OfflineUntilUtc is not { } deadline ||
                 validUntil <= claims.IssuedUtc || deadline < claims.IssuedUtc ||
                 deadline > validUntil || !Enum.IsDefined(claims.OfflinePolicy) ||
-                claims.OfflinePolicy == OfflinePolicy.None && deadline != claims.IssuedUtc ||
+                claims.OfflinePolicy == OfflinePolicy.RequireOnline && deadline != claims.IssuedUtc ||
                 claims.OfflinePolicy == OfflinePolicy.Grace24Hours &&
                 deadline - claims.IssuedUtc > OfflineGrace ||
                 claims.OfflinePolicy == OfflinePolicy.UntilExpiry && deadline != validUntil)

@@ -298,7 +298,7 @@ internal sealed class SetupForm : Form
             Paths.WriteJson(Path.Combine(pending, "job.json"), new UpdateJob(
                 0,
                 0,
-                InstalledRelease: installed.BuildUtc));
+                InstalledBuildUtc: installed.BuildUtc));
             // This is the last cancellation point. Once Apply starts, the token is no longer
             // checked here.
             token.ThrowIfCancellationRequested();
