@@ -87,11 +87,13 @@ public sealed partial class UpdateClient : IDisposable
     if ((expectedLength is not null && length is not null && length != expectedLength)
         || (etag is not null && response.Headers.ETag?.ToString() != etag))
       throw new IOException("Das Updatepaket wurde seit der Prüfung geändert. Bitte erneut prüfen.");
+    var created = false;
     try {
       // FileShare.None prevents another process from replacing the ZIP after
       // its digest has been verified. A new job directory makes conflicts rare.
       await using var output = new FileStream(destination, FileMode.CreateNew, FileAccess.Write,
         FileShare.None, 128 << 10, true);
+      created = true;
       long count = await CopyBounded(await response.Content.ReadAsStreamAsync(timeout.Token), output,
         8_589_934_592, // absolute protection; an update package must be far smaller
   count => {
@@ -109,9 +111,8 @@ public sealed partial class UpdateClient : IDisposable
         throw new IOException("Der Downloadumfang hat sich seit der Prüfung geändert.");
       await output.FlushAsync(timeout.Token);
     } catch {
-      // CreateNew guarantees this file was created here, so deleting it on failure never removes a
-      // file that existed before.
-      if (File.Exists(destination)) File.Delete(destination); // never promote a partial archive
+      // Only a file that CreateNew created here is deleted, never a file that existed before.
+      if (created && File.Exists(destination)) File.Delete(destination); // never promote a partial archive
       throw;
     }
   } catch (OperationCanceledException) when (!token.IsCancellationRequested) {
