@@ -45,7 +45,7 @@ for _ in $(seq 1 100); do
 done
 if ! cmp -s "$here/ServerStandIn/.ca/ca.crt" /usr/local/share/ca-certificates/alrivan-stand-in.crt; then
   cp "$here/ServerStandIn/.ca/ca.crt" /usr/local/share/ca-certificates/alrivan-stand-in.crt
-  update-ca-certificates > /dev/null
+  update-ca-certificates > /dev/null 2>&1
 fi
 curl -sf -o /dev/null https://lizenz.example/updates/alrivan/stable.json
 head -n 2 "$run/server.log"

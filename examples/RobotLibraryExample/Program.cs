@@ -12,7 +12,11 @@ Console.WriteLine($"Katalog {catalog.Revision}: {catalog.Entries.Length} Modelle
 foreach (var entry in catalog.Entries)
 {
     var destination = store.Destination(entry);
-    if (!File.Exists(destination)) await client.Download(entry, destination);
+    if (!File.Exists(destination))
+    {
+        await client.Download(entry, destination);
+        Console.WriteLine("Geladen: " + destination);
+    }
     store.Register(entry, destination);
 }
 store.MarkSeen(catalog.Entries);
