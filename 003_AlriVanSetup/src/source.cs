@@ -149,9 +149,9 @@ internal sealed class SetupForm : Form
             await DownloadAndInstallAsync(target, new Progress<string>(ReportStatus), _installation.Token);
             if (_shortcut.Checked)
             {
-                CreateShortcut(Path.Combine(target, "AlriVanApplication.exe"), target);
+                CreateShortcut(Path.Combine(target, ReleaseTrust.EntryPoint), target);
             }
-            RegisterInstalledProtocol(Path.Combine(target, "AlriVanApplication.exe"));
+            RegisterInstalledProtocol(Path.Combine(target, ReleaseTrust.EntryPoint));
 
             // The token source is disposed and cleared before Close. Otherwise the FormClosing
             // handler would see a running installation and cancel the close.
