@@ -20,7 +20,7 @@ public sealed record RobotLibraryCatalog(long Revision, DateTimeOffset Generated
         {
             // The manufacturer becomes one folder under Models, so it must be a single plain name.
             if (entry is null || entry.Id == Guid.Empty || !ids.Add(entry.Id) || entry.Revision < 1 || entry.Size < 0 ||
-                entry.Sha256 is not { Length: 64 } || !entry.Sha256.All(Uri.IsHexDigit) ||
+                !Protocol.IsHash(entry.Sha256) ||
                 string.IsNullOrEmpty(entry.Manufacturer) || entry.Manufacturer.Contains('/'))
                 throw new InvalidDataException("Ungültiger Eintrag im Roboterkatalog.");
             ValidatePath(entry.Manufacturer);
