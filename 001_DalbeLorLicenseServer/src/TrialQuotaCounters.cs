@@ -6,8 +6,6 @@ using System.Text.Json.Serialization;
 
 namespace DalbeLor.LicenseServer;
 
-// -- Contracts -----------------------------------------------------------------
-
 public sealed record TrialQuotaCounters
 {
     /// <summary>
