@@ -13,16 +13,16 @@ namespace DalbeLor.LicenseServer;
 public sealed class RobotLibraryHttpClient
 {
     private const int BufferSize = 128 * 1024;
-    private HttpClient Http;
-    private readonly Func<CancellationToken, Task<RobotLibrarySession>> openSession;
+    private readonly HttpClient _http;
+    private readonly Func<CancellationToken, Task<RobotLibrarySession>> _openSession;
     private readonly SemaphoreSlim _gate = new(1, 1);
     private RobotLibrarySession? _session;
     private RobotLibraryCatalog? _catalog;
 
     public RobotLibraryHttpClient(HttpClient http, Func<CancellationToken, Task<RobotLibrarySession>> openSession)
     {
-        Http = http;
-        this.openSession = openSession;
+        _http = http;
+        _openSession = openSession;
     }
 
     public async Task<RobotLibraryCatalog> Catalog(CancellationToken token = default)
@@ -133,14 +133,14 @@ public sealed class RobotLibraryHttpClient
                 // Renews the token once it is within 20 seconds of expiry, so a token is not sent
                 // that may lapse while the request is in flight.
                 if (_session is null || _session.ExpiresUtc <= DateTimeOffset.UtcNow.AddSeconds(20))
-                    _session = await openSession(token);
+                    _session = await _openSession(token);
                 session = _session;
             }
             finally { _gate.Release(); }
             using var request = new HttpRequestMessage(HttpMethod.Get, uri);
             request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", session.Token);
             configure?.Invoke(request);
-            var response = await Http.SendAsync(request, completion, token);
+            var response = await _http.SendAsync(request, completion, token);
             if (response.StatusCode == HttpStatusCode.Unauthorized && attempt == 0)
             {
                 response.Dispose();

@@ -98,7 +98,7 @@ public static class TpmCredential
         message.AddRange(context);message.AddRange(size);
         // One HMAC round yields 256 bits, so this supports at most 256 bits. The 128-bit storage
         // key keeps the first 16 bytes.
-        return HMACSHA256.HashData((ReadOnlySpan<byte>)key,message.ToArray())[..(bits/8)];
+        return HMACSHA256.HashData(key,message.ToArray())[..(bits/8)];
     }
     private static byte[] Oaep(RSAParameters key,byte[] message)
     {
