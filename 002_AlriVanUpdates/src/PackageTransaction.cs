@@ -217,10 +217,9 @@ public sealed partial class UpdateClient
       var file = plan.Downloads[index];
       currentFile = $"Datei {index + 1}/{plan.Downloads.Count}: {file.Path}";
       // Read the planned byte range of this entry before extracting it.
-      var remote = plan.Remote;
       // Fetching the planned range first means extraction reads only prefetched bytes instead of
       // issuing scattered requests.
-      if (remote is not null) remote.ReadPlannedEntry(plan.Ranges[file.Path]);
+      plan.Remote?.ReadPlannedEntry(plan.Ranges[file.Path]);
       PackageArchive.ExtractFileVerified(plan.Entries[file.Path], file, plan.Payload, cancellation);
     }
     var buffer = new byte[128 << 10];

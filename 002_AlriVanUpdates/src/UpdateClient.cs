@@ -50,7 +50,7 @@ public sealed partial class UpdateClient : IDisposable
       // The feed is capped at 8 MiB so a huge response cannot exhaust memory before signature
       // verification.
       await CopyBounded(await response.Content.ReadAsStreamAsync(timeout.Token), output,
-                        8 * 1024 * 1024, null, timeout.Token);
+                        ReleaseTrust.MaxManifestBytes, null, timeout.Token);
       var envelope = output.ToArray();
       return new(envelope, ReleaseTrust.Verify(envelope));
     } catch (OperationCanceledException) when (!token.IsCancellationRequested) {
@@ -81,7 +81,7 @@ public sealed partial class UpdateClient : IDisposable
     var length = response.Content.Headers.ContentLength;
     // A declared length above 8 GiB is refused before any byte is written; an absent length is
     // checked during copying instead.
-    if (length > 8_589_934_592) throw new InvalidDataException("Download ist zu groß.");
+    if (length > ReleaseTrust.MaxBytes) throw new InvalidDataException("Download ist zu groß.");
     // Either a declared size differing from the confirmed size or a differing ETag means the
     // package changed since the check.
     if ((expectedLength is not null && length is not null && length != expectedLength)
@@ -95,7 +95,7 @@ public sealed partial class UpdateClient : IDisposable
         FileShare.None, 128 << 10, true);
       created = true;
       long count = await CopyBounded(await response.Content.ReadAsStreamAsync(timeout.Token), output,
-        8_589_934_592, // absolute protection; an update package must be far smaller
+        ReleaseTrust.MaxBytes, // absolute protection; an update package must be far smaller
   count => {
     if (progress is null) return;
     // Percent uses integer math, e.g. 52,428,800 of 104,857,600 bytes gives 50% and 50 MB; the
